@@ -1,5 +1,5 @@
-// Stand-in for the platform library Braroro.Elvovia.TC.Libs.Abstractions (Extensions, Util, Logging,
-// ServiceHosting, Config), which can't be had: only the members that this service calls.
+// Stand-in for Braroro.Elvovia.TC.Libs.Abstractions (Extensions, Util, Logging, ServiceHosting, Config): only
+// the members that this service calls.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -104,7 +104,6 @@ namespace Braroro.Elvovia.TC.Libs.Abstractions.ServiceHosting
 
         protected Logger Logger { get; } = new Logger();
 
-        // Ticks every Interval seconds; with DelayFromMidnight at Offset seconds past each period counted from midnight.
         protected void StartTimer(TimerOptions options)
         {
             var now = Clock.Now;
@@ -120,7 +119,6 @@ namespace Braroro.Elvovia.TC.Libs.Abstractions.ServiceHosting
         {
         }
 
-        // Skips a tick while the last one still runs.
         private void Tick(object state)
         {
             if (Interlocked.Exchange(ref running, 1) == 1)

@@ -1,5 +1,5 @@
-// Stand-in for the platform library Braroro.Elvovia.TC.Libs.DataModels (and .WIM), which can't be had:
-// only the types, members and enum values that this service uses.
+// Stand-in for Braroro.Elvovia.TC.Libs.DataModels (and .WIM): only the types, members and enum values that
+// this service uses.
 using System;
 using System.Collections.Generic;
 

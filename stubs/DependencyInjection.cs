@@ -1,5 +1,5 @@
-// Stand-in for the platform library Braroro.Elvovia.Libs.DependencyInjection, which can't be had:
-// a factory whose registrations go to Microsoft.Extensions.DependencyInjection.
+// Stand-in for Braroro.Elvovia.Libs.DependencyInjection: a factory whose registrations go to
+// Microsoft.Extensions.DependencyInjection.
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 

@@ -1,5 +1,5 @@
-// Plain stand-in for the platform library Braroro.Elvovia.TC.Omnia.EventsSynchronization, which can't be had:
-// nothing in this service calls its members, so its services only start.
+// Plain stand-in for Braroro.Elvovia.TC.Omnia.EventsSynchronization: nothing in this service calls its
+// members, so its services only start.
 using System.Threading;
 using System.Threading.Tasks;
 using Braroro.Elvovia.Libs.DependencyInjection;

@@ -1,5 +1,5 @@
-// Stand-in for the platform library Braroro.Elvovia.TC.Libs.Messaging, which can't be had: the broker is
-// standard input and output, one line "QUEUE JSON" a message.
+// Stand-in for Braroro.Elvovia.TC.Libs.Messaging: the broker is standard input and output, one line
+// "QUEUE JSON" a message.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -54,14 +54,7 @@ namespace Braroro.Elvovia.TC.Libs.Messaging
                     var parts = line.Split(' ', 2);
                     if (parts.Length < 2 || !this.queues.Contains(parts[0]))
                         continue;
-                    try
-                    {
-                        MessageReceived?.Invoke(this, new MessageReceivedEventArgs(JsonConvert.DeserializeObject(parts[1], NewtonsoftJsonSerializer.Settings)));
-                    }
-                    catch (JsonException e)
-                    {
-                        Console.Error.WriteLine($"ERROR {e.Message}");
-                    }
+                    MessageReceived?.Invoke(this, new MessageReceivedEventArgs(JsonConvert.DeserializeObject(parts[1], NewtonsoftJsonSerializer.Settings)));
                 }
             });
         }

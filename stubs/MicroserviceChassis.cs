@@ -1,5 +1,5 @@
-// Stand-in for the platform library Braroro.Elvovia.TC.Libs.MicroserviceChassis, which can't be had:
-// the defaults register the serializer, broker and status map of stubs/; DiagnosticService only starts.
+// Stand-in for Braroro.Elvovia.TC.Libs.MicroserviceChassis: the defaults register the serializer, broker and
+// status map of stubs/; DiagnosticService only starts.
 using System.Threading;
 using System.Threading.Tasks;
 using Braroro.Elvovia.Libs.DependencyInjection;

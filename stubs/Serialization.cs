@@ -1,5 +1,5 @@
-// Stand-in for the platform library Braroro.Elvovia.Libs.Serialization, which can't be had: JSON through
-// Newtonsoft.Json, naming each message's type in "$type" and enums by name, so that messages read back typed.
+// Stand-in for Braroro.Elvovia.Libs.Serialization: JSON through Newtonsoft.Json, naming each message's type
+// in "$type" and enums by name, so that messages read back typed.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 

@@ -1,5 +1,4 @@
-// Plain stand-in for the platform library Braroro.Elvovia.TC.Lib.SpatialReference.SharpKml, which can't be had:
-// nothing in this service calls it.
+// Plain stand-in for Braroro.Elvovia.TC.Lib.SpatialReference.SharpKml: nothing in this service calls it.
 using Braroro.Elvovia.Libs.DependencyInjection;
 
 namespace Braroro.Elvovia.TC.Lib.SpatialReference.SharpKml

@@ -1,5 +1,5 @@
-// Stand-in for the platform library Braroro.Elvovia.TC.Libs.StatusMap, which can't be had: it holds the
-// assets listed in assets.json in the working directory, where there is one.
+// Stand-in for Braroro.Elvovia.TC.Libs.StatusMap: it holds the assets listed in assets.json in the working
+// directory, where there is one.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -19,7 +19,7 @@ namespace Braroro.Elvovia.TC.Libs.StatusMap
         IAssetStatusMap Asset { get; }
     }
 
-    public class FileAssetStatusMap : IAssetStatusMap
+    public class FileStatusMap : IStatusMap, IAssetStatusMap
     {
         #region fields
 
@@ -29,12 +29,9 @@ namespace Braroro.Elvovia.TC.Libs.StatusMap
 
         #endregion
 
+        public IAssetStatusMap Asset => this;
+
         public Asset Get(AssetExternalKey key) =>
             assets.FirstOrDefault(a => a.ExternalId == key.ExternalId && a.SystemUid == key.SystemUid && a.Type == key.Type);
-    }
-
-    public class FileStatusMap : IStatusMap
-    {
-        public IAssetStatusMap Asset { get; } = new FileAssetStatusMap();
     }
 }
