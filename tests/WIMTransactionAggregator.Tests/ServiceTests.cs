@@ -62,6 +62,7 @@ namespace Braroro.Elvovia.TC.Omnia.WIMTransactionAggregator.Tests
         public void KnownLaneGetsFlowAndAverageSpeedPerLaneAndPerMappedClass()
         {
             var (queues, message) = Assert.Single(Aggregate(
+                Wim("W1", "1", null, 2),
                 Wim("W1", "1", 80, 1),
                 Wim("W1", "1", 80.25, 1),
                 Wim("W1", "1", null, 1),
@@ -69,10 +70,11 @@ namespace Braroro.Elvovia.TC.Omnia.WIMTransactionAggregator.Tests
 
             Assert.Equal(new[] { "measurements" }, queues);
             var measurements = ((MeasurementCollection)message).Measurements;
-            Assert.Equal(2, measurements.Count);
+            Assert.Equal(3, measurements.Count);
             Assert.All(measurements, m => Assert.Equal((LaneUid, DateTime.Today), (m.AssociatedAsset, m.MeasurementTime)));
-            Assert.Equal(new[] { 4, 86.75 }, measurements[0].Samples.Select(s => s.Value));
-            var classification = Assert.Single(measurements[1].Classifications);
+            Assert.Equal(new[] { 5, 86.75 }, measurements[0].Samples.Select(s => s.Value));
+            Assert.Equal(1, measurements[1].Classifications[0].Samples.Single().Value);
+            var classification = Assert.Single(measurements[2].Classifications);
             Assert.Equal(ClassUid, classification.UId);
             Assert.Equal(new[] { 3, 80.13 }, classification.Samples.Select(s => s.Value));
         }
@@ -96,13 +98,13 @@ namespace Braroro.Elvovia.TC.Omnia.WIMTransactionAggregator.Tests
         public void InvalidLaterAndOlderTransactionsAreNotCounted()
         {
             var (_, message) = Assert.Single(Aggregate(
-                Wim("W1", "1", 80, 1),
+                Wim("W1", "1", null, 1),
                 Wim(null, "1", 80, 1),
                 Wim("W1", " ", 80, 1),
                 Wim("W1", "1", 80, 1, 0),
                 Wim("W1", "1", 80, 1, 2)));
 
-            Assert.Equal(1, ((MeasurementCollection)message).Measurements[0].Samples[0].Value);
+            Assert.Equal(1, ((MeasurementCollection)message).Measurements[0].Samples.Single().Value);
         }
 
         private static List<(string[] Queues, object Message)> Aggregate(params WimTransaction[] transactions)
@@ -118,7 +120,7 @@ namespace Braroro.Elvovia.TC.Omnia.WIMTransactionAggregator.Tests
                 MeasPeriodSeconds = 86400,
                 MeasurementQueues = ["measurements"],
                 AssetQueues = ["assets"],
-                ClassMappings = [new ClassMapping { SystemUid = SystemUid, Classes = [new VehicleClassMapping { VehicleClass = 1, ClassUid = ClassUid }] }]
+                ClassMappings = [new ClassMapping { SystemUid = SystemUid, Classes = [new VehicleClassMapping { VehicleClass = 1, ClassUid = ClassUid }, new VehicleClassMapping { VehicleClass = 2, ClassUid = ClassUid }] }]
             }, broker, new FileStatusMap());
             File.Delete("assets.json");
             service.Start();

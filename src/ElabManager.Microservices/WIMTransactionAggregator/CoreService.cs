@@ -152,7 +152,7 @@ namespace Braroro.Elvovia.TC.Omnia.WIMTransactionAggregator
                                        Accuracy = 100
                                    };
 
-                                   var speed = new Sample()
+                                   var speed = !dcGroup.Any(m => m.Speed.HasValue) ? null : new Sample()
                                    {
                                        SampleTime = lastFinishedPeriodEnd,
                                        Value = Math.Round(dcGroup.Where(m => m.Speed.HasValue).Average(m => m.Speed.Value), 2, MidpointRounding.AwayFromZero),
@@ -171,7 +171,7 @@ namespace Braroro.Elvovia.TC.Omnia.WIMTransactionAggregator
                                        {
                                            flow,
                                            speed
-                                       }
+                                       }.Where(s => s != null).ToList()
                                    });
 
                                    dcGroup
@@ -199,7 +199,7 @@ namespace Braroro.Elvovia.TC.Omnia.WIMTransactionAggregator
                                            Accuracy = 100
                                        };
 
-                                       var speedClass = new Sample()
+                                       var speedClass = !dcClassGroup.Any(m => m.Speed.HasValue) ? null : new Sample()
                                        {
                                            SampleTime = lastFinishedPeriodEnd,
                                            Value = Math.Round(dcClassGroup.Where(m => m.Speed.HasValue).Average(m => m.Speed.Value), 2, MidpointRounding.AwayFromZero),
@@ -216,7 +216,7 @@ namespace Braroro.Elvovia.TC.Omnia.WIMTransactionAggregator
                                            Type = MeasurementType.MicroScopic,
                                            Classifications = new List<MeasurementClassificationData>
                                         {
-                                            new MeasurementClassificationData() {UId = classId,Samples=new List<Sample>() { flowClass,speedClass} }
+                                            new MeasurementClassificationData() {UId = classId,Samples=new List<Sample>() { flowClass,speedClass}.Where(s => s != null).ToList() }
                                         }
                                        });
 
