@@ -119,19 +119,19 @@ namespace Braroro.Elvovia.TC.Omnia.WIMTransactionAggregator
                                .GroupBy(t => new { t.LaneId, t.Direction })
                                .ForEachSafe(dcGroup =>
                                {
-                                   var wimAlreadyExists = statusMap.Asset.Get(new AssetExternalKey(string.Format($"{duGroup.Key.WIMID}_{dcGroup.Key.LaneId}_{dcGroup.Key.Direction}"), duGroup.Key.SystemUid, AssetType.WIMLane));
+                                   var wimAlreadyExists = statusMap.Asset.Get(new AssetExternalKey($"{duGroup.Key.WIMID}_{dcGroup.Key.LaneId}_{dcGroup.Key.Direction}", duGroup.Key.SystemUid, AssetType.WIMLane));
                                    if (wimAlreadyExists == null)
                                    {
                                        var newWim = new Asset()
                                        {
                                            Uid = UidGenerator.New,
-                                           Description = string.Format($"{duGroup.Key.WIMID}_{dcGroup.Key.LaneId}_{dcGroup.Key.Direction}"),
-                                           ExternalId = string.Format($"{duGroup.Key.WIMID}_{dcGroup.Key.LaneId}_{dcGroup.Key.Direction}"),
+                                           Description = $"{duGroup.Key.WIMID}_{dcGroup.Key.LaneId}_{dcGroup.Key.Direction}",
+                                           ExternalId = $"{duGroup.Key.WIMID}_{dcGroup.Key.LaneId}_{dcGroup.Key.Direction}",
                                            SystemUid = duGroup.Key.SystemUid,
                                            Type = AssetType.WIMLane,
                                            DeviceTypeId = config.DetectorTypeId,
                                            LastUpdate = Clock.Now,
-                                           Code = string.Format($"{duGroup.Key.WIMID}_{dcGroup.Key.LaneId}_{dcGroup.Key.Direction}"),
+                                           Code = $"{duGroup.Key.WIMID}_{dcGroup.Key.LaneId}_{dcGroup.Key.Direction}",
                                            Category = AssetCategoryType.Software,
                                            Parameters = new List<AssetParameter>
                                            {
