@@ -119,10 +119,10 @@ namespace Braroro.Elvovia.TC.Omnia.WIMTransactionAggregator
                                .GroupBy(t => new { t.LaneId, t.Direction })
                                .ForEachSafe(dcGroup =>
                                {
-                                   var wimAlreadyExists = statusMap.Asset.Get(new AssetExternalKey($"{duGroup.Key.WIMID}_{dcGroup.Key.LaneId}_{dcGroup.Key.Direction}", duGroup.Key.SystemUid, AssetType.WIMLane));
-                                   if (wimAlreadyExists == null)
+                                   var lane = statusMap.Asset.Get(new AssetExternalKey($"{duGroup.Key.WIMID}_{dcGroup.Key.LaneId}_{dcGroup.Key.Direction}", duGroup.Key.SystemUid, AssetType.WIMLane));
+                                   if (lane == null)
                                    {
-                                       var newWim = new Asset()
+                                       var newLane = new Asset()
                                        {
                                            Uid = UidGenerator.New,
                                            Description = $"{duGroup.Key.WIMID}_{dcGroup.Key.LaneId}_{dcGroup.Key.Direction}",
@@ -138,8 +138,8 @@ namespace Braroro.Elvovia.TC.Omnia.WIMTransactionAggregator
                                                new AssetParameter("Visible",true)
                                            }
                                        };
-                                       newWim.AddAssociatedAsset("DetectionUnit", du.Uid);
-                                       assetToAdd.Add(newWim);
+                                       newLane.AddAssociatedAsset("DetectionUnit", du.Uid);
+                                       assetToAdd.Add(newLane);
                                        return;
                                    }
 
@@ -164,7 +164,7 @@ namespace Braroro.Elvovia.TC.Omnia.WIMTransactionAggregator
 
                                    measToSend.Add(new Measurement()
                                    {
-                                       AssociatedAsset = wimAlreadyExists.Uid,
+                                       AssociatedAsset = lane.Uid,
                                        MeasurementTime = lastFinishedPeriodEnd,
                                        Type = MeasurementType.MicroScopic,
                                        Samples = new List<Sample>
@@ -211,7 +211,7 @@ namespace Braroro.Elvovia.TC.Omnia.WIMTransactionAggregator
 
                                        measToSend.Add(new Measurement()
                                        {
-                                           AssociatedAsset = wimAlreadyExists.Uid,
+                                           AssociatedAsset = lane.Uid,
                                            MeasurementTime = lastFinishedPeriodEnd,
                                            Type = MeasurementType.MicroScopic,
                                            Classifications = new List<MeasurementClassificationData>
